@@ -66,6 +66,9 @@ namespace BrimeRia
             // FileShare.None makes a second launcher using the same data directory fail here. The
             // handle is held until FormClosed disposes it.
             instanceLock = new FileStream(Path.Combine(dataDirectory, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            // Mono enforces FileShare only within one process, so a byte-range lock, which other
+            // processes see, keeps a second launcher out there too.
+            instanceLock.Lock(0, 1);
             settingsPath = Path.Combine(dataDirectory, "settings.xml");
             Text = "RE:INTEGRAL — 0.3.1"; Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -502,10 +505,12 @@ namespace BrimeRia
             var logo = new PictureBox { Left = 0, Top = -28, Width = 688, Height = 190, SizeMode = PictureBoxSizeMode.Zoom };
             // The image is copied into a new Bitmap so the resource stream can be closed. An Image
             // from FromStream needs its stream kept open.
+            Bitmap picture;
             using (var stream = typeof(Launcher).Assembly.GetManifestResourceStream("logo.png"))
-            using (var source = Image.FromStream(stream)) logo.Image = new Bitmap(source);
-            // The copied bitmap is owned by the picture box and disposed with it.
-            logo.Disposed += delegate { logo.Image.Dispose(); };
+            using (var source = Image.FromStream(stream)) logo.Image = picture = new Bitmap(source);
+            // The copied bitmap is owned by the picture box and disposed with it. It is held in a
+            // local because Mono's PictureBox drops its Image before Disposed fires.
+            logo.Disposed += delegate { picture.Dispose(); };
             clip.Controls.Add(logo); banner.Controls.Add(clip);
             status.SetBounds(16, 126, 656, 36); status.ForeColor = Color.WhiteSmoke;
             status.TextAlign = ContentAlignment.MiddleCenter; status.AutoEllipsis = true;

@@ -97,7 +97,9 @@ namespace BrimeRia
                 {
                     throw new InvalidDataException("Renderer schema and launchApi must be integers.");
                 }
-                RendererManifest manifest = serializer.ConvertToType<RendererManifest>(raw);
+                // Deserialize rather than ConvertToType on raw: Mono's ConvertToType cannot turn
+                // a JSON array into string[], which companionArguments needs.
+                RendererManifest manifest = serializer.Deserialize<RendererManifest>(package.descriptorText);
                 package.Load(manifest);
                 package.Error = "";
             }

@@ -1,0 +1,1 @@
+// Placeholder for the generated shader; the Godot stand-in does not compile it.
