@@ -257,7 +257,11 @@ namespace BrimeRia
                 MessageBox.Show(this, output, "Engine arguments");
             }
         }
-        void OpenFolder(string name) { Process.Start(new ProcessStartInfo(Path.Combine(dataDirectory, name)) { UseShellExecute = true }); }
+        /// <summary>
+        /// Mono's shell execute cannot open a folder, so on Linux the folder is handed to
+        /// xdg-open, the desktop's file opener.
+        /// </summary>
+        void OpenFolder(string name) { var folder = Path.Combine(dataDirectory, name); if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", GameLaunch.Quote(folder)); else Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); }
         void Guard(Action action) { try { action(); } catch (Exception exception) { MessageBox.Show(this, exception.Message, "RE:INTEGRAL", MessageBoxButtons.OK, MessageBoxIcon.Error); } }
         async Task Play()
         {
