@@ -27,7 +27,7 @@ namespace BrimeRia
             Text = "Import a language from your discs"; Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(580, 370); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
-            Controls.Add(new Label { Text = "Language", Left = 16, Top = 16, Width = 540, Height = 24 });
+            Launcher.LabelAt(this, "Language", 16);
             language.SetBounds(16, 42, 240, 28); language.DropDownStyle = ComboBoxStyle.DropDownList;
             language.Items.AddRange(new object[] { "German", "US English" }); language.SelectedIndex = 0; Controls.Add(language);
             DiscRow(discOne, "Regional Disc 1 (BIN or CUE)", 78);
@@ -41,14 +41,12 @@ namespace BrimeRia
         }
         void DiscRow(TextBox field, string label, int y)
         {
-            Controls.Add(new Label { Text = label, Left = 16, Top = y, Width = 540, Height = 24 });
+            Launcher.LabelAt(this, label, y);
             field.SetBounds(16, y + 26, 412, 26); Controls.Add(field);
-            var browse = new Button { Text = "Browse…", Left = 436, Top = y + 22, Width = 130, Height = 34 };
-            browse.Click += delegate {
+            Launcher.AddButton(Controls, "Browse…", 436, y + 22, delegate {
                 using (var dialog = new OpenFileDialog { Filter = "Disc images (*.bin;*.cue)|*.bin;*.cue", CheckFileExists = true, Title = label })
                     if (dialog.ShowDialog(this) == DialogResult.OK) field.Text = dialog.FileName;
-            };
-            Controls.Add(browse);
+            });
         }
         async Task Import()
         {

@@ -108,11 +108,11 @@ namespace BrimeRia
             var page = new TabPage(title) { Padding = new Padding(12), UseVisualStyleBackColor = true };
             tabs.TabPages.Add(page); return page;
         }
-        static void LabelAt(Control parent, string text, int y)
+        internal static void LabelAt(Control parent, string text, int y)
         {
             parent.Controls.Add(new Label { Text = text, Left = 16, Top = y, Width = 640, Height = 24 });
         }
-        static void AddButton(Control.ControlCollection controls, string text, int x, int y, EventHandler action)
+        internal static void AddButton(Control.ControlCollection controls, string text, int x, int y, EventHandler action)
         {
             var button = new Button { Text = text, Left = x, Top = y, Width = 130, Height = 34 };
             button.Click += action; controls.Add(button);
