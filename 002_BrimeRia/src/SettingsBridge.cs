@@ -204,7 +204,7 @@ public sealed class SettingsBridge : IDisposable {
             // Strict UTF-8 decoding throws on invalid bytes; being an ArgumentException, that is
             // answered as an error rather than ending the worker.
             try{SettingsRequest request=serializer.Deserialize<SettingsRequest>(new UTF8Encoding(false,true).GetString(bytes));if(request==null||request.token!=token)throw new ArgumentException("Settings session token mismatch.");response["id"]=request.id;response["snapshot"]=registry.Execute(request);}
-            catch(Exception error){if(!(error is ArgumentException||error is InvalidOperationException||error is IOException||error is UnauthorizedAccessException))throw;response["error"]=error.Message;}
+            catch(Exception error){if(!(error is ArgumentException||error is InvalidOperationException||error is IOException||error is InvalidDataException||error is UnauthorizedAccessException))throw;response["error"]=error.Message;}
             byte[] output=Encoding.UTF8.GetBytes(serializer.Serialize(response));
             using(BinaryWriter writer=new BinaryWriter(stream,Encoding.UTF8,true)){writer.Write(output.Length);writer.Write(output);writer.Flush();}
         }
