@@ -316,20 +316,24 @@ namespace BrimeRia
             // The timestamp includes milliseconds, so quick restarts get separate log files.
             var path = Path.Combine(dataDirectory, "logs", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + ".log");
             log = new StreamWriter(path, true) { AutoFlush = true };
-            log.WriteLine("RE:INTEGRAL 0.3.1 (0a5d897715dc)");
-            log.WriteLine("Renderer " + activeRenderer.Id + " " + activeRenderer.Version + " — " + activeRenderer.Executable);
-            log.WriteLine(activeArguments);
-            game = new Process { StartInfo = GameLaunch.StartInfo(activeRenderer.Executable, activeArguments, dataDirectory) };
-            // Always set, to "1" or "0", so the game never inherits a value from the launcher's
-            // own environment.
-            game.StartInfo.EnvironmentVariables["REI_CODEC_TURBO"] = activeSettings.CodecTurbo ? "1" : "0";
-            // Configure runs after the environment variable is set, so the session sees the
-            // complete start info and can add to it.
-            if (godot != null) godot.Configure(game.StartInfo);
-            game.OutputDataReceived += WriteLog; game.ErrorDataReceived += WriteLog;
-            // If Start fails, game and log are cleared before rethrowing, so TickGame and the Play
-            // button logic see no running game.
-            try { game.Start(); } catch { game.Dispose(); game = null; log.Dispose(); log = null; throw; }
+            // If anything up to and including Start fails, game and log are cleared before
+            // rethrowing, so TickGame and the Play button logic see no running game.
+            try
+            {
+                log.WriteLine("RE:INTEGRAL 0.3.1 (0a5d897715dc)");
+                log.WriteLine("Renderer " + activeRenderer.Id + " " + activeRenderer.Version + " — " + activeRenderer.Executable);
+                log.WriteLine(activeArguments);
+                game = new Process { StartInfo = GameLaunch.StartInfo(activeRenderer.Executable, activeArguments, dataDirectory) };
+                // Always set, to "1" or "0", so the game never inherits a value from the launcher's
+                // own environment.
+                game.StartInfo.EnvironmentVariables["REI_CODEC_TURBO"] = activeSettings.CodecTurbo ? "1" : "0";
+                // Configure runs after the environment variable is set, so the session sees the
+                // complete start info and can add to it.
+                if (godot != null) godot.Configure(game.StartInfo);
+                game.OutputDataReceived += WriteLog; game.ErrorDataReceived += WriteLog;
+                game.Start();
+            }
+            catch { if (game != null) game.Dispose(); game = null; log.Dispose(); log = null; throw; }
             // Asynchronous reading can begin only after Start. started is the reference time for
             // the rapid-restart check.
             game.BeginOutputReadLine(); game.BeginErrorReadLine(); started = DateTime.UtcNow;
