@@ -40,6 +40,10 @@ namespace BrimeRia.Tests
                         // The connection ends with no reply.
                         Assert.Equal(0, stream.Read(new byte[4], 0, 4));
                     }
+                // A file of another version is answered as an error; the worker keeps serving, so
+                // Dispose does not throw.
+                File.WriteAllText(path, File.ReadAllText(path).Replace("<Version>1<", "<Version>2<"));
+                Assert.Contains("Unsupported settings version", (string)Ask(bridge.Port, new { schema = 1, id = 5, token = Token, action = "read" })["error"]);
             }
         }
 

@@ -122,6 +122,7 @@ namespace BrimeRia
                 if (!(exception is ArgumentException) &&
                     !(exception is InvalidOperationException) &&
                     !(exception is IOException) &&
+                    !(exception is InvalidDataException) &&
                     !(exception is UnauthorizedAccessException)) throw;
                 reply["error"] = exception.Message;
             }
