@@ -70,7 +70,7 @@ namespace BrimeRia
             // processes see, keeps a second launcher out there too.
             instanceLock.Lock(0, 1);
             settingsPath = Path.Combine(dataDirectory, "settings.xml");
-            Text = "RE:INTEGRAL — 0.3.1"; Font = new Font("Segoe UI", 9F);
+            Text = "RE:INTEGRAL — " + BuildInfo.Version; Font = new Font("Segoe UI", 9F);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(720, 665); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BuildLayout(); LoadSettings(Settings.Load(settingsPath));
@@ -320,7 +320,7 @@ namespace BrimeRia
             // rethrowing, so TickGame and the Play button logic see no running game.
             try
             {
-                log.WriteLine("RE:INTEGRAL 0.3.1 (0a5d897715dc)");
+                log.WriteLine("RE:INTEGRAL " + BuildInfo.Version + " (" + BuildInfo.Commit + ")");
                 log.WriteLine("Renderer " + activeRenderer.Id + " " + activeRenderer.Version + " — " + activeRenderer.Executable);
                 log.WriteLine(activeArguments);
                 game = new Process { StartInfo = GameLaunch.StartInfo(activeRenderer.Executable, activeArguments, dataDirectory) };
@@ -484,8 +484,7 @@ namespace BrimeRia
         void LoadRenderers(string savedId)
         {
             var libraries = RendererCatalog.Discover(AppDomain.CurrentDomain.BaseDirectory, dataDirectory);
-            // "godot" is the fallback id passed when selecting.
-            var selected = RendererCatalog.Select(libraries, savedId, "godot");
+            var selected = RendererCatalog.Select(libraries, savedId, BuildInfo.DefaultRenderer);
             rendererChoice.Items.Clear(); rendererChoice.Items.AddRange(libraries.ToArray()); rendererChoice.SelectedItem = selected;
         }
         void ShowRenderer()
