@@ -38,7 +38,7 @@ namespace BrimeRia
         readonly TabControl tabs = new TabControl();
         readonly FileStream instanceLock;
         ModsPanel mods;
-        IRendererSession godot;
+        IRendererSession session;
         Settings activeSettings;
         Process game;
         StreamWriter log;
@@ -239,15 +239,15 @@ namespace BrimeRia
         void SaveMods() { var value = Settings.Load(settingsPath); value.Mods = mods.ReadMods(); value.Save(settingsPath); }
         void ShowCommand()
         {
-            var library = SelectedRenderer;
-            library.RequireAvailable();
-            MessageBox.Show(this, GameLaunch.Quote(library.Executable) + " " + library.Arguments(ReadSettings()), "Launch command");
+            var renderer = SelectedRenderer;
+            renderer.RequireAvailable();
+            MessageBox.Show(this, GameLaunch.Quote(renderer.Executable) + " " + renderer.Arguments(ReadSettings()), "Launch command");
         }
         void ShowHelp()
         {
-            var library = SelectedRenderer;
-            library.RequireAvailable();
-            using (var process = Process.Start(GameLaunch.StartInfo(library.Executable, "--help", dataDirectory)))
+            var renderer = SelectedRenderer;
+            renderer.RequireAvailable();
+            using (var process = Process.Start(GameLaunch.StartInfo(renderer.Executable, "--help", dataDirectory)))
             {
                 var output = process.StandardOutput.ReadToEnd();
                 var error = process.StandardError.ReadToEnd();
@@ -273,12 +273,12 @@ namespace BrimeRia
                 // The renderer and settings are captured here and reused by later automatic
                 // restarts, even if the form changes meanwhile.
                 var value = ReadSettings(); activeRenderer = SelectedRenderer; activeRenderer.RequireAvailable(value);
-                var vm = activeRenderer.Executable; activeArguments = activeRenderer.Arguments(value); activeSettings = value;
-                await GameLaunch.ValidateDisc(vm, value.DiscOne, 1, dataDirectory); await GameLaunch.ValidateDisc(vm, value.DiscTwo, 2, dataDirectory);
-                await GameLaunch.ValidateLanguage(vm, value.TextPack, dataDirectory);
+                var executable = activeRenderer.Executable; activeArguments = activeRenderer.Arguments(value); activeSettings = value;
+                await GameLaunch.ValidateDisc(executable, value.DiscOne, 1, dataDirectory); await GameLaunch.ValidateDisc(executable, value.DiscTwo, 2, dataDirectory);
+                await GameLaunch.ValidateLanguage(executable, value.TextPack, dataDirectory);
                 // An imported language sets both fields to the same pack, so it is validated only
                 // once.
-                if (value.VoicePack != value.TextPack) await GameLaunch.ValidateLanguage(vm, value.VoicePack, dataDirectory);
+                if (value.VoicePack != value.TextPack) await GameLaunch.ValidateLanguage(executable, value.VoicePack, dataDirectory);
                 // Settings are written only after every check passes. A manual launch also clears
                 // the rapid-restart count.
                 value.Save(settingsPath); rapidRestarts = 0;
@@ -295,21 +295,21 @@ namespace BrimeRia
                 // Checked again here because automatic restarts reach StartGame without going
                 // through Play.
                 activeRenderer.RequireAvailable(activeSettings);
-                if (activeRenderer.IsGodot) godot = new GodotSession(activeRenderer.GodotExecutable, activeRenderer.GodotProject, activeRenderer.GodotAssets, dataDirectory);
-                else if (activeRenderer.IsCompanion) godot = new PresentationSession(activeRenderer, dataDirectory);
-                if (godot != null)
+                if (activeRenderer.IsGodot) session = new GodotSession(activeRenderer.GodotExecutable, activeRenderer.GodotProject, activeRenderer.GodotAssets, dataDirectory);
+                else if (activeRenderer.IsCompanion) session = new PresentationSession(activeRenderer, dataDirectory);
+                if (session != null)
                 {
-                    await godot.Start(activeSettings, progress);
+                    await session.Start(activeSettings, progress);
                 }
                 StartNativeGame();
             }
-            catch { StopGodot(); throw; }
+            catch { StopSession(); throw; }
             finally { FinishStartupProgress(); }
         }
-        void StopGodot()
+        void StopSession()
         {
-            if (godot == null) return;
-            godot.Dispose(); godot = null;
+            if (session == null) return;
+            session.Dispose(); session = null;
         }
         void StartNativeGame()
         {
@@ -329,7 +329,7 @@ namespace BrimeRia
                 game.StartInfo.EnvironmentVariables["REI_CODEC_TURBO"] = activeSettings.CodecTurbo ? "1" : "0";
                 // Configure runs after the environment variable is set, so the session sees the
                 // complete start info and can add to it.
-                if (godot != null) godot.Configure(game.StartInfo);
+                if (session != null) session.Configure(game.StartInfo);
                 game.OutputDataReceived += WriteLog; game.ErrorDataReceived += WriteLog;
                 game.Start();
             }
@@ -402,9 +402,9 @@ namespace BrimeRia
                 // Negative codes also appear as eight hex digits, for example -1 as FFFFFFFF.
                 log.WriteLine("Native process exited with code " + code + " (0x" + code.ToString("X8") + ").");
                 game.Dispose(); game = null;
-                // Keep a reference to the session before StopGodot nulls the field, so diagnostics
-                // can still be written from it.
-                IRendererSession finishedRenderer = godot; Guard(StopGodot);
+                // Keep a reference to the session before StopSession nulls the field, so
+                // diagnostics can still be written from it.
+                IRendererSession finishedRenderer = session; Guard(StopSession);
                 // Diagnostics are written only for failures. A clean exit (0) and a restart
                 // request (75) skip them.
                 if (code != 0 && code != 75 && finishedRenderer != null) Guard(delegate { finishedRenderer.WriteDiagnostics(log); });
@@ -483,21 +483,21 @@ namespace BrimeRia
         }
         void LoadRenderers(string savedId)
         {
-            var libraries = RendererCatalog.Discover(AppDomain.CurrentDomain.BaseDirectory, dataDirectory);
-            var selected = RendererCatalog.Select(libraries, savedId, BuildInfo.DefaultRenderer);
-            rendererChoice.Items.Clear(); rendererChoice.Items.AddRange(libraries.ToArray()); rendererChoice.SelectedItem = selected;
+            var renderers = RendererCatalog.Discover(AppDomain.CurrentDomain.BaseDirectory, dataDirectory);
+            var selected = RendererCatalog.Select(renderers, savedId, BuildInfo.DefaultRenderer);
+            rendererChoice.Items.Clear(); rendererChoice.Items.AddRange(renderers.ToArray()); rendererChoice.SelectedItem = selected;
         }
         void ShowRenderer()
         {
-            var library = SelectedRenderer; if (library == null) return;
-            godotMode.Enabled = library.IsGodot;
-            bool sceneMode = library.IsGodot && godotMode.SelectedIndex == 0;
+            var renderer = SelectedRenderer; if (renderer == null) return;
+            godotMode.Enabled = renderer.IsGodot;
+            bool sceneMode = renderer.IsGodot && godotMode.SelectedIndex == 0;
             sharpText.Enabled = sceneMode;
             // The scale stays enabled only while dithering is checked. The CheckedChanged handler
             // on dithering re-runs this method to keep that true.
-            nativeDithering.Enabled = library.Available && library.IsGodot; ditherScale.Enabled = nativeDithering.Enabled && nativeDithering.Checked;
-            textureCorrection.Enabled = geometryPrecision.Enabled = depthBuffer.Enabled = library.Available && library.NativeGraphicsOptions;
-            rendererDetails.Text = !library.Available ? library.Error : library.IsCompanion ? "Community presentation renderer. Godot visual mod ZIPs are not loaded; their selections are preserved." : library.IsGodot && !sceneMode ? "Native visuals presented through Godot. Scene lighting, PBR and Godot visual mod ZIPs are disabled." : library.IsGodot ? "Godot lighting, shadows and materials. Enabled visual mod ZIPs are loaded from the Mods tab." : "Native renderer. Godot visual mod ZIPs are not loaded; their selections are preserved.";
+            nativeDithering.Enabled = renderer.Available && renderer.IsGodot; ditherScale.Enabled = nativeDithering.Enabled && nativeDithering.Checked;
+            textureCorrection.Enabled = geometryPrecision.Enabled = depthBuffer.Enabled = renderer.Available && renderer.NativeGraphicsOptions;
+            rendererDetails.Text = !renderer.Available ? renderer.Error : renderer.IsCompanion ? "Community presentation renderer. Godot visual mod ZIPs are not loaded; their selections are preserved." : renderer.IsGodot && !sceneMode ? "Native visuals presented through Godot. Scene lighting, PBR and Godot visual mod ZIPs are disabled." : renderer.IsGodot ? "Godot lighting, shadows and materials. Enabled visual mod ZIPs are loaded from the Mods tab." : "Native renderer. Godot visual mod ZIPs are not loaded; their selections are preserved.";
             // This can run before the Mods panel is created, because the Graphics page is built
             // first.
             if (mods != null) mods.SetRenderer(sceneMode);
