@@ -32,41 +32,41 @@ namespace BrimeRia {
             if (!uint.TryParse(settings.Frames, NumberStyles.None, CultureInfo.InvariantCulture, out uint frames)) throw new ArgumentException("Frame limit must be a whole number; 0 means unlimited.");
             // The stage must be an identifier, so it is passed unquoted.
             if (!Regex.IsMatch(settings.Stage, "^[a-z][a-z0-9_]*$")) throw new ArgumentException("Startup stage must be a stage identifier, such as title or s00a.");
-            var a = new List<string>{"--disc",Quote(settings.DiscOne),"--disc-two",Quote(settings.DiscTwo),"--resolution",settings.Resolution,"--stage",settings.Stage};
-            if (settings.Widescreen) a.Add("--widescreen");
+            var arguments = new List<string>{"--disc",Quote(settings.DiscOne),"--disc-two",Quote(settings.DiscTwo),"--resolution",settings.Resolution,"--stage",settings.Stage};
+            if (settings.Widescreen) arguments.Add("--widescreen");
             // Native graphics options and fullscreen are never passed to the Godot renderer.
-            if (!godot && nativeGraphics && settings.TextureCorrection) a.Add("--texture-correction");
-            if (!godot && nativeGraphics && settings.GeometryPrecision) a.Add("--geometry-precision");
-            if (!godot && nativeGraphics && settings.DepthBuffer) a.Add("--depth-buffer");
-            if (!godot && settings.Fullscreen) a.Add("--fullscreen");
-            if (settings.DebugOverlay) a.Add("--debug-overlay");
-            if (settings.BonusItems) a.Add("--bonus-items 1"); if (settings.Invulnerable) a.Add("--invulnerable 1"); if (settings.AutoCard) a.Add("--auto-card 1"); if (settings.FastLoading) a.Add("--fast-loading 1");
-            if (!String.IsNullOrWhiteSpace(settings.TextPack)) a.Add("--text-pack "+Quote(settings.TextPack));
-            if (!String.IsNullOrWhiteSpace(settings.VoicePack)) a.Add("--voice-pack "+Quote(settings.VoicePack));
-            if(frames>0)a.Add("--frames "+settings.Frames); AddMantis(a, settings.MantisMemory);
-            if(!String.IsNullOrWhiteSpace(settings.Advanced))a.Add(settings.Advanced.Trim());
-            return String.Join(" ",a);
+            if (!godot && nativeGraphics && settings.TextureCorrection) arguments.Add("--texture-correction");
+            if (!godot && nativeGraphics && settings.GeometryPrecision) arguments.Add("--geometry-precision");
+            if (!godot && nativeGraphics && settings.DepthBuffer) arguments.Add("--depth-buffer");
+            if (!godot && settings.Fullscreen) arguments.Add("--fullscreen");
+            if (settings.DebugOverlay) arguments.Add("--debug-overlay");
+            if (settings.BonusItems) arguments.Add("--bonus-items 1"); if (settings.Invulnerable) arguments.Add("--invulnerable 1"); if (settings.AutoCard) arguments.Add("--auto-card 1"); if (settings.FastLoading) arguments.Add("--fast-loading 1");
+            if (!String.IsNullOrWhiteSpace(settings.TextPack)) arguments.Add("--text-pack "+Quote(settings.TextPack));
+            if (!String.IsNullOrWhiteSpace(settings.VoicePack)) arguments.Add("--voice-pack "+Quote(settings.VoicePack));
+            if(frames>0)arguments.Add("--frames "+settings.Frames); AddMantis(arguments, settings.MantisMemory);
+            if(!String.IsNullOrWhiteSpace(settings.Advanced))arguments.Add(settings.Advanced.Trim());
+            return String.Join(" ",arguments);
         }
-        private static void AddMantis(List<string> a, string value) {
+        private static void AddMantis(List<string> arguments, string value) {
             if(value=="off")return;
             int seed;
             // The upper bound of Next is exclusive, so seeds run from 1 to 2147483646.
             if(value=="random")seed=new Random().Next(1,int.MaxValue);
             else if(!int.TryParse(value,NumberStyles.None,CultureInfo.InvariantCulture,out seed)||seed<1)throw new ArgumentException("Mantis memory must be off, random, or a positive seed up to 2147483647.");
-            a.Add("--mantis-memory "+seed.ToString(CultureInfo.InvariantCulture));
+            arguments.Add("--mantis-memory "+seed.ToString(CultureInfo.InvariantCulture));
         }
         public static ProcessStartInfo StartInfo(string executable, string arguments, string directory) {
             // Both output streams are redirected, so callers must drain both or the child can
             // block on a full pipe.
-            var i = new ProcessStartInfo(executable, arguments) { WorkingDirectory = directory, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+            var start = new ProcessStartInfo(executable, arguments) { WorkingDirectory = directory, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
             var inherited = new List<string>();
             // Keys are collected first because removing entries while enumerating would break the
             // enumeration. Matching variables are not passed on from the launcher's own
             // environment.
-            foreach (string key in i.EnvironmentVariables.Keys) if (key.StartsWith("MGS_GODOT_CAPTURE_",StringComparison.OrdinalIgnoreCase)||key.StartsWith("MGS_BASELINE_",StringComparison.OrdinalIgnoreCase)||key=="MGS_GODOT_DIAGNOSTIC_CAPTURE"||key=="MGS_GODOT_QUIT_FRAME") inherited.Add(key);
-            foreach (string key in inherited) i.EnvironmentVariables.Remove(key);
-            i.EnvironmentVariables["MGS_GODOT_PERFORMANCE_RUN"] = "1";
-            return i;
+            foreach (string key in start.EnvironmentVariables.Keys) if (key.StartsWith("MGS_GODOT_CAPTURE_",StringComparison.OrdinalIgnoreCase)||key.StartsWith("MGS_BASELINE_",StringComparison.OrdinalIgnoreCase)||key=="MGS_GODOT_DIAGNOSTIC_CAPTURE"||key=="MGS_GODOT_QUIT_FRAME") inherited.Add(key);
+            foreach (string key in inherited) start.EnvironmentVariables.Remove(key);
+            start.EnvironmentVariables["MGS_GODOT_PERFORMANCE_RUN"] = "1";
+            return start;
         }
         public static void ConfigureGodotDithering(ProcessStartInfo start, Settings settings) {
             settings.ValidateDithering();
