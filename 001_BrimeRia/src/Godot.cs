@@ -46,18 +46,15 @@ namespace BrimeRia {
 
     public async Task Start(Settings settings, IProgress<string> progress) {
       var startupClock = Stopwatch.StartNew();
-      string engine = engineExecutable, assets = assetsDirectory;
       sceneEnabled = !settings.GodotLegacyRendering;
       // Legacy mode needs only the executable; the prepared content catalog is checked only when
       // scene rendering is on.
-      if (!File.Exists(engine) || (sceneEnabled && !File.Exists(Path.Combine(assets, "catalog.json")))) throw new FileNotFoundException("This Godot build needs its renderer and prepared disc content. Run tools/prepare-godot-content.ps1 first.");
+      if (!File.Exists(engineExecutable) || (sceneEnabled && !File.Exists(Path.Combine(assetsDirectory, "catalog.json")))) throw new FileNotFoundException("This Godot build needs its renderer and prepared disc content. Run tools/prepare-godot-content.ps1 first.");
       // Legacy mode prepares, imports and announces no mods.
       IEnumerable<VisualMod> enabledMods = sceneEnabled ? settings.Mods : (IEnumerable<VisualMod>)new VisualMod[0];
       progress.Report(sceneEnabled ? "Preparing enabled mods…" : "Preparing Legacy through Godot…");
       string project = await Task.Run(() => GodotProject.Prepare(projectSource, dataDirectory, enabledMods, progress));
-      // The field copy lets WriteDiagnostics find this run's logs after Start returns.
-      string logPrefix = Path.Combine(dataDirectory, "logs", "godot-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
-      this.logPrefix = logPrefix;
+      logPrefix = Path.Combine(dataDirectory, "logs", "godot-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
       string startupLog = logPrefix + "-startup.txt";
       File.WriteAllText(startupLog, "project_ms=" + startupClock.ElapsedMilliseconds + Environment.NewLine);
       startupClock.Restart();
@@ -65,13 +62,13 @@ namespace BrimeRia {
       // import runs again on the next start.
       if (!File.Exists(Path.Combine(project, ".import-complete"))) {
         progress.Report("Importing mod resources…");
-        await Import(engine, project, logPrefix + "-import", progress);
+        await Import(engineExecutable, project, logPrefix + "-import", progress);
         if (sceneEnabled) {
-          await Import(engine, project, logPrefix + "-materials", progress, "--headless --script res://prepare_material_textures.gd");
+          await Import(engineExecutable, project, logPrefix + "-materials", progress, "--headless --script res://prepare_material_textures.gd");
           // The material script lists the textures it rewrote; only a non-empty list costs a
           // second editor import.
           string[] changed = new JavaScriptSerializer().Deserialize<string[]>(File.ReadAllText(Path.Combine(project, ".material-textures-changed")));
-          if (changed.Length > 0) await Import(engine, project, logPrefix + "-filtered", progress, "--headless --editor --import");
+          if (changed.Length > 0) await Import(engineExecutable, project, logPrefix + "-filtered", progress, "--headless --editor --import");
         }
         File.WriteAllText(Path.Combine(project, ".import-complete"), "complete");
       }
@@ -79,12 +76,12 @@ namespace BrimeRia {
       progress.Report(sceneEnabled ? "Starting Godot scene rendering…" : "Starting Legacy through Godot…");
       Port = RendererSession.ReservePort();
       string readyFile = logPrefix + ".ready";
-      var start = GameLaunch.StartInfo(engine, "--path " + GameLaunch.Quote(project) + " --rendering-driver vulkan --resolution " + GameLaunch.Quote(settings.Resolution) + (settings.Fullscreen ? " --fullscreen" : ""), dataDirectory);
+      var start = GameLaunch.StartInfo(engineExecutable, "--path " + GameLaunch.Quote(project) + " --rendering-driver vulkan --resolution " + GameLaunch.Quote(settings.Resolution) + (settings.Fullscreen ? " --fullscreen" : ""), dataDirectory);
       start.EnvironmentVariables["MGS_GODOT_PORT"] = Port;
       start.EnvironmentVariables["MGS_PRESENTATION_MINOR"] = "35";
       start.EnvironmentVariables["MGS_GODOT_SESSION_TOKEN"] = sessionToken;
       start.EnvironmentVariables["MGS_GODOT_READY_FILE"] = readyFile;
-      start.EnvironmentVariables["MGS_GODOT_ASSETS"] = assets;
+      start.EnvironmentVariables["MGS_GODOT_ASSETS"] = assetsDirectory;
       start.EnvironmentVariables["MGS_GODOT_SCENE_VIEW"] = sceneEnabled ? "1" : "0";
       start.EnvironmentVariables["MGS_GODOT_PIXEL_FONTS"] = settings.GodotSharpText ? "0" : "1";
       GameLaunch.ConfigureGodotDithering(start, settings);

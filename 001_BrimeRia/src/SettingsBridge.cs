@@ -37,7 +37,7 @@ namespace BrimeRia
             report = reportError;
             listener.Start(4);
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            worker = new Thread(new ThreadStart(Run)) { IsBackground = true, Name = "MGS settings provider" };
+            worker = new Thread(Run) { IsBackground = true, Name = "MGS settings provider" };
             worker.Start();
         }
 
