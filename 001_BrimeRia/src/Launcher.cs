@@ -474,7 +474,7 @@ namespace BrimeRia
             LabelAt(page, "Dithering pattern scale (1.0 = original)", 338);
             ditherScale.SetBounds(310, 334, 100, 26); ditherScale.DecimalPlaces = 2;
             // The limits are 0.25 to 4.00 in steps of 0.05, matching the two decimal places shown.
-            ditherScale.Minimum = new decimal(25, 0, 0, false, 2); ditherScale.Maximum = new decimal(40, 0, 0, false, 1); ditherScale.Increment = new decimal(5, 0, 0, false, 2);
+            ditherScale.Minimum = 0.25M; ditherScale.Maximum = 4.0M; ditherScale.Increment = 0.05M;
             page.Controls.Add(ditherScale); ditherScale.BringToFront();
             LabelAt(page, "Original-color primitives and materials; custom/PBR materials keep their colors.", 372);
             // The folder is created first so the shell has something to open.

@@ -66,7 +66,7 @@ namespace BrimeRia {
                 if (!names.Add(name)) throw new InvalidDataException("Duplicate ZIP path: " + name);
                 // The upper 16 bits hold the Unix mode, and entries whose file-type bits mark a
                 // symbolic link are rejected.
-                if ((entry.ExternalAttributes >> 16 & 61440) == 40960) throw new InvalidDataException("Mod ZIP cannot contain symbolic links: " + name);
+                if ((entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Mod ZIP cannot contain symbolic links: " + name);
                 // Comparing against the remaining budget avoids overflowing total. With 1.5 GiB
                 // counted, a 0.6 GiB entry fails because 0.6 exceeds the 0.5 left.
                 if (entry.Length > MaximumBytes - total) throw new InvalidDataException("Mod ZIP exceeds the 2 GiB unpacked limit.");
